@@ -41,8 +41,9 @@ public class LightComboBox : ComboBox
         // window.
         popup?.Detach();
         var info = new ComboInfo { Size = Marshal.SizeOf(typeof(ComboInfo)) };
-        // No wrapper when the native query fails or reports no list window.
-        popup = GetComboBoxInfo(Handle, ref info) && info.List != IntPtr.Zero ? new LightScrollbars(this, info.List) : null;
+        // No wrapper when the native query fails or reports no list window, or user32 is missing.
+        try { popup = GetComboBoxInfo(Handle, ref info) && info.List != IntPtr.Zero ? new LightScrollbars(this, info.List) : null; }
+        catch (DllNotFoundException) { popup = null; } catch (EntryPointNotFoundException) { popup = null; }
     }
     protected override void OnDropDownClosed(EventArgs e)
     {
