@@ -101,6 +101,15 @@ public sealed partial class MainForm : LightForm {
     Item(rigs, "actCheckNone", "全不选", () => Grid.SelectVisible(false));
     Item(rigs, "actInvert", "反选", Grid.Invert);
     Item(rigs, "actFilter", "按列筛选…", () => Filter(Grid.CurrentCell == null ? 1 : Math.Max(1, Grid.CurrentCell.ColumnIndex)));
+
+    var logMenu = Menu("日志");
+
+    var os = Menu("OS");
+
+    var upgrade = Menu("升级");
+
+    var manage = Menu("管理");
+
     status.LayoutHeightChanged += (s, e) => status.Height = status.GetPreferredSize(new Size(status.Width, 0)).Height;
     Controls.Add(Grid); Controls.Add(footer); Controls.Add(logList); Controls.Add(status); Controls.Add(menu);
     MainMenuStrip = menu;
