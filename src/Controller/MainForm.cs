@@ -18,7 +18,7 @@ public sealed class FleetGrid : DataGridView {
   public FleetGrid() {
     AllowUserToAddRows = AllowUserToDeleteRows = AllowUserToResizeRows = false; RowHeadersVisible = false;
     SelectionMode = DataGridViewSelectionMode.FullRowSelect; BackgroundColor = Color.White; BorderStyle = BorderStyle.None;
-    Columns.Add(new DataGridViewCheckBoxColumn { Width = 28, SortMode = DataGridViewColumnSortMode.NotSortable });
+    Columns.Add(new DataGridViewCheckBoxColumn { Width = 28, ReadOnly = true, SortMode = DataGridViewColumnSortMode.NotSortable });
     foreach (var header in Headers.Skip(1)) Columns.Add(new DataGridViewTextBoxColumn { HeaderText = header, ReadOnly = true, SortMode = DataGridViewColumnSortMode.Automatic });
     // Counts, speed and power sort as numbers, so 10 comes after 2.
     SortCompare += (s, e) => {
@@ -26,7 +26,7 @@ public sealed class FleetGrid : DataGridView {
       if (e.Column.Index < 6 || e.Column.Index > 8 || !double.TryParse(Convert.ToString(e.CellValue1), out a) || !double.TryParse(Convert.ToString(e.CellValue2), out b)) return;
       e.SortResult = a.CompareTo(b); e.Handled = true;
     };
-    CurrentCellDirtyStateChanged += (s, e) => { if (IsCurrentCellDirty) CommitEdit(DataGridViewDataErrorContexts.Commit); };
+    CellClick += (s, e) => { if (e.ColumnIndex == 0 && e.RowIndex >= 0) Rows[e.RowIndex].Cells[0].Value = !Checked(Rows[e.RowIndex]); };
   }
   static bool Checked(DataGridViewRow row) { return row.Cells[0].Value is bool && (bool)row.Cells[0].Value; }
   /// <summary>The ids of the checked rows that are shown; a filtered-out row is never a target.</summary>
@@ -101,14 +101,22 @@ public sealed partial class MainForm : LightForm {
     Item(rigs, "actCheckNone", "全不选", () => Grid.SelectVisible(false));
     Item(rigs, "actInvert", "反选", Grid.Invert);
     Item(rigs, "actFilter", "按列筛选…", () => Filter(Grid.CurrentCell == null ? 1 : Math.Max(1, Grid.CurrentCell.ColumnIndex)));
+    Item(rigs, "actStop", "停止", Stop);
+    Item(rigs, "actGroup", "分组", () => SetMetadata("group", "分组"));
+    Item(rigs, "actNote", "备注", () => SetMetadata("note", "备注"));
+    Item(rigs, "actRemove", "删除", RemoveRigs);
+    Item(rigs, "actExport", "导出", ExportGrid);
 
     var logMenu = Menu("日志");
+    Item(logMenu, "actLogRead", "全部已读", () => { logs.ReadAll(); RefreshLogs(); });
+    Item(logMenu, "actLogClear", "清除", ClearLogs);
 
     var os = Menu("OS");
 
     var upgrade = Menu("升级");
 
     var manage = Menu("管理");
+    Item(manage, "actServerSet", "群控设置", ServerSettings);
 
     status.LayoutHeightChanged += (s, e) => status.Height = status.GetPreferredSize(new Size(status.Width, 0)).Height;
     Controls.Add(Grid); Controls.Add(footer); Controls.Add(logList); Controls.Add(status); Controls.Add(menu);
@@ -123,7 +131,12 @@ public sealed partial class MainForm : LightForm {
     item.Click += (s, e) => { try { action(); } catch (Exception ex) { LightMessageBox.Show(this, UserText.Error(ex), text, MessageBoxButtons.OK); } };
     parent.DropDownItems.Add(item);
   }
-  private Worker[] Targets() { return Grid.Targets().Select(fleet.Find).Where(w => w != null).ToArray(); }
+  /// <summary>The checked rigs; none checked is refused with a message.</summary>
+  private Worker[] Targets() {
+    var targets = Grid.Targets().Select(fleet.Find).Where(w => w != null).ToArray();
+    if (targets.Length == 0) throw new InvalidOperationException("请先勾选矿机");
+    return targets;
+  }
   /// <summary>Asks for one line of text through frmInput; null when cancelled.</summary>
   private string Ask(string title, string prompt, string value) {
     using (var dialog = new ResourceDialog("frmInput")) {
