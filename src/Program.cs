@@ -20,11 +20,14 @@ static class Program {
     Application.EnableVisualStyles();
     Application.SetCompatibleTextRenderingDefault(false);
     var settings = new Settings(root);
+    // Once users exist, the window opens only after a login; cancelling exits.
+    var access = new AccessControl(settings);
+    if (access.HasUsers) using (var login = new LoginDialog(access)) if (login.ShowDialog() != DialogResult.OK) return 0;
     var fleet = new Fleet(settings);
     var logs = new LogBook(root);
     using (var network = new Network(settings, fleet, logs, new Catalog(settings, false))) {
       network.Start();
-      Application.Run(new MainForm(settings, fleet, logs, network));
+      Application.Run(new MainForm(settings, fleet, logs, network, access));
     }
     fleet.Save();
     return 0;

@@ -84,8 +84,8 @@ public sealed partial class MainForm : LightForm {
   private int logCount = -1;
   private readonly Font unread;
   public readonly FleetGrid Grid = new FleetGrid { Dock = DockStyle.Fill };
-  public MainForm(Settings settings, Fleet fleet, LogBook logs, Network network) {
-    this.settings = settings; this.fleet = fleet; this.logs = logs; this.network = network;
+  public MainForm(Settings settings, Fleet fleet, LogBook logs, Network network, AccessControl access = null) {
+    this.settings = settings; this.fleet = fleet; this.logs = logs; this.network = network; this.access = access ?? new AccessControl(settings);
     Text = "群控 " + Application.ProductVersion; Font = LightStyle.DefaultFont(); ClientSize = new Size(1000, 620); StartPosition = FormStartPosition.CenterScreen;
     unread = new Font(logList.Font, FontStyle.Bold);
     logList.Columns.Add("时间", 140); logList.Columns.Add("矿机", 120); logList.Columns.Add("内容", 680);
@@ -109,10 +109,13 @@ public sealed partial class MainForm : LightForm {
     var upgrade = Menu("升级");
 
     var manage = Menu("管理");
+    Item(manage, "actRightMgr", "权限管理", ShowRights);
+    Item(manage, "actRename", "修改本机名称", RenameComputer);
 
     status.LayoutHeightChanged += (s, e) => status.Height = status.GetPreferredSize(new Size(status.Width, 0)).Height;
     Controls.Add(Grid); Controls.Add(footer); Controls.Add(logList); Controls.Add(status); Controls.Add(menu);
     MainMenuStrip = menu;
+    ApplyRights();
     timer.Tick += (s, e) => { RefreshFleet(); if (logs.Snapshot().Count != logCount) RefreshLogs(); };
     Shown += (s, e) => { RefreshFleet(); RefreshLogs(); timer.Start(); };
     FormClosed += (s, e) => { timer.Stop(); unread.Dispose(); };
