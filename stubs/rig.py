@@ -167,8 +167,8 @@ class Rig:
             self.receive(packet, source)
 
 
-def on_sigterm(signum, frame):
-    raise KeyboardInterrupt  # leave the loop the same way as Ctrl+C
+def on_signal(signum, frame):
+    raise KeyboardInterrupt  # Ctrl+C and SIGTERM leave the loop the same way
 
 
 def main():
@@ -180,7 +180,8 @@ def main():
     p.add_argument("--port", type=int, default=9169)
     p.add_argument("--local-port", type=int, default=0)
     args = p.parse_args()
-    signal.signal(signal.SIGTERM, on_sigterm)
+    signal.signal(signal.SIGINT, on_signal)  # also when started in the background with SIGINT ignored
+    signal.signal(signal.SIGTERM, on_signal)
     rig = Rig(args)
     try:
         rig.run()
