@@ -3,22 +3,33 @@
 format every 2 s, takes commands from the controller on the same UDP socket (stop_batch,
 start_batch; a stop makes it report stopped and send the log 停止挖矿 over TCP), and asks the
 controller for the clock at start and every 60 s (Linux clock request with a random nonce).
+With --os-port it also stands in for the rig OS's local web (HTTP on that port, password
+--os-password, default admin, sent as `Authorization: DALNEZO base64(password)`):
+GET /api/status?logs=0 gives {"status": {"os": true, "pcid": ID, "gpus": [...]}}, POST /api/oc
+applies an overclock command ({"all", "defaults", "cards": {pci: {...}}}) to the GPUs' state;
+a wrong password gets 401. Its reports then say "os": true.
 
   python3 stubs/rig.py --id ID --name NAME --gpus N [--controller HOST] [--port 9169] [--local-port P]
+                       [--os-port P [--os-password PW]]
 
 Stdlib only. Values come from the rig's own state (running flag, per-GPU speed/power/temperature).
 """
 import argparse
+import base64
 import json
 import random
 import secrets
 import signal
 import socket
+import threading
 import time
 import zlib
+from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
+from urllib.parse import urlparse
 
 MASK = bytes(((i + 1) * (i + 2)) & 0xFF for i in range(7))  # applied to compressed bytes 2..8
 REPORT_EVERY, CLOCK_EVERY = 2.0, 60.0
+OC_KEYS = ("core_offset", "memory_offset", "core_lock", "memory_lock", "power_w", "fan")  # 0: default / auto
 
 
 def encode(obj):
@@ -50,6 +61,7 @@ class Gpu:
         self.base_speed = random.uniform(28.0, 32.0)  # MH/s when mining
         self.base_power = random.uniform(110.0, 130.0)  # W when mining
         self.temp = random.uniform(35.0, 40.0)
+        self.oc = dict.fromkeys(OC_KEYS, 0)  # set through the OS web's api/oc
 
     def sample(self, running):
         # temperature drifts toward ~60 °C when mining, ~35 °C when idle
@@ -70,6 +82,7 @@ class Rig:
         self.gpus = [Gpu(k) for k in range(args.gpus)]
         self.running = 1
         self.nonce = None
+        self.os_port = args.os_port
         self.sock = socket.socket(socket.AF_INET, socket.SOCK_DGRAM)
         self.sock.bind(("0.0.0.0", args.local_port))
         self.ip = self.local_ip()
@@ -95,7 +108,7 @@ class Rig:
                "gpu_count": len(self.gpus), "power": sum(g["p"] for g in gpus)}
         if self.running:
             msg["speed"] = round(sum(g["s"] for g in gpus), 2)
-        msg.update({"gpu": gpus if self.running else [], "os": False, "ip": self.ip})
+        msg.update({"gpu": gpus if self.running else [], "os": self.os_port is not None, "ip": self.ip})
         self.send(msg)
         say("report running=%d gpus=%d power=%dW%s" % (
             self.running, len(gpus), msg["power"], " speed=%.2fMH/s" % msg["speed"] if self.running else ""))
@@ -167,6 +180,78 @@ class Rig:
             self.receive(packet, source)
 
 
+def pci(gpu):
+    return "0000:%02x:00.0" % (gpu.index + 1)
+
+
+def os_gpu(gpu, running):
+    """One GPU as the OS web reports it: readings follow its overclock state (actual and saved plan)."""
+    oc = gpu.oc
+    limit = oc["power_w"] or 220
+    d = {"pci": pci(gpu), "name": "NVIDIA GeForce RTX 3070", "index": gpu.index, "temperature": round(gpu.temp),
+         "fan_current": oc["fan"] or 60, "memory_mb": 8192, "power_min_w": 100, "power_max_w": 240,
+         "core_current": (oc["core_lock"] or 1500 + oc["core_offset"]) if running else 210,
+         "memory_current": (oc["memory_lock"] or 7000 + oc["memory_offset"]) if running else 405,
+         "power_draw_w": min(limit, round(gpu.base_power)) if running else 20}
+    for key in OC_KEYS:
+        d[key] = d[key + "_saved"] = oc[key]
+    return d
+
+
+def apply_oc(rig, command):
+    """The OS's overclock: per-card values (by PCI address) override the defaults; all=true takes every card."""
+    cards = command.get("cards") or {}
+    for gpu in rig.gpus:
+        if command.get("all") or pci(gpu) in cards:
+            values = dict(command.get("defaults") or {}, **cards.get(pci(gpu), {}))
+            gpu.oc.update({k: int(v) for k, v in values.items() if k in OC_KEYS})
+            say("oc GPU %d (%s): %s" % (gpu.index, pci(gpu), json.dumps(gpu.oc)))
+
+
+def serve_os(rig, port, password):
+    """The rig OS's local web in a thread: status and overclock behind the DALNEZO password header."""
+    expected = "DALNEZO " + base64.b64encode(password.encode("utf-8")).decode("ascii")
+
+    class Handler(BaseHTTPRequestHandler):
+        def answer(self, code, obj, kind="application/json"):
+            body = obj.encode("utf-8") if isinstance(obj, str) else json.dumps(obj, ensure_ascii=False).encode("utf-8")
+            self.send_response(code)
+            self.send_header("Content-Type", kind + "; charset=utf-8")
+            self.send_header("Content-Length", str(len(body)))
+            self.end_headers()
+            self.wfile.write(body)
+
+        def allowed(self):
+            if self.headers.get("Authorization") == expected:
+                return True
+            say("OS web %s %s: wrong password (401)" % (self.command, self.path))
+            self.answer(401, {"error": "unauthorized"})
+            return False
+
+        def do_GET(self):
+            path = urlparse(self.path).path
+            if path == "/":
+                self.answer(200, "<h1>%s OS</h1>" % rig.name, "text/html")
+            elif path != "/api/status":
+                self.answer(404, {"error": "not found"})
+            elif self.allowed():
+                self.answer(200, {"status": {"os": True, "pcid": rig.id, "gpus": [os_gpu(g, rig.running) for g in rig.gpus]}})
+
+        def do_POST(self):
+            if urlparse(self.path).path != "/api/oc":
+                self.answer(404, {"error": "not found"})
+            elif self.allowed():
+                apply_oc(rig, json.loads(self.rfile.read(int(self.headers.get("Content-Length", 0))) or b"{}"))
+                self.answer(200, {"ok": True})
+
+        def log_message(self, *args):
+            pass
+
+    server = ThreadingHTTPServer(("0.0.0.0", port), Handler)
+    threading.Thread(target=server.serve_forever, daemon=True).start()
+    say("OS web on TCP port %d" % port)
+
+
 def on_sigterm(signum, frame):
     raise KeyboardInterrupt  # leave the loop the same way as Ctrl+C
 
@@ -179,9 +264,13 @@ def main():
     p.add_argument("--controller", default="127.0.0.1")
     p.add_argument("--port", type=int, default=9169)
     p.add_argument("--local-port", type=int, default=0)
+    p.add_argument("--os-port", type=int)
+    p.add_argument("--os-password", default="admin")
     args = p.parse_args()
     signal.signal(signal.SIGTERM, on_sigterm)
     rig = Rig(args)
+    if args.os_port is not None:
+        serve_os(rig, args.os_port, args.os_password)
     try:
         rig.run()
     except KeyboardInterrupt:

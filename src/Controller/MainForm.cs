@@ -105,6 +105,9 @@ public sealed partial class MainForm : LightForm {
     var logMenu = Menu("日志");
 
     var os = Menu("OS");
+    Item(os, "actOsConnect", "连接 OS", () => OsWeb.Configure(this, settings, Targets()));
+    Item(os, "actOsDetails", "OS 明细/超频", OsDetails);
+    Item(os, "actOsPage", "打开网页", OsPage);
 
     var upgrade = Menu("升级");
 

@@ -2,8 +2,6 @@ using System;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Windows.Forms;
-using Bravato.Models;
-using Bravato.Services;
 using Bravato.Ui;
 
 namespace Bravato.Overclock
