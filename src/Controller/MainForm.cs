@@ -112,6 +112,9 @@ public sealed partial class MainForm : LightForm {
     Item(logMenu, "actLogClear", "清除", ClearLogs);
 
     var os = Menu("OS");
+    Item(os, "actOsConnect", "连接 OS", () => OsWeb.Configure(this, settings, Targets()));
+    Item(os, "actOsDetails", "OS 明细/超频", OsDetails);
+    Item(os, "actOsPage", "打开网页", OsPage);
 
     var upgrade = Menu("升级");
 
