@@ -20,8 +20,9 @@ public sealed partial class MainForm {
   }
   /// <summary>A window with the overclock editor for the checked OS rigs; with no rig checked, a demo preview.</summary>
   private void OsDetails() {
-    var rigs = OsTargets();
-    if (rigs.Length == 0 && Targets().Length > 0) throw new InvalidOperationException("请先勾选 OS 矿机");
+    var checkedRigs = Grid.Targets().Select(fleet.Find).Where(w => w != null).ToArray();
+    var rigs = checkedRigs.Where(w => J.B(w.Data, "os")).ToArray();
+    if (rigs.Length == 0 && checkedRigs.Length > 0) throw new InvalidOperationException("请先勾选 OS 矿机");
     var editor = new HiveOcEditor { Dock = DockStyle.Fill };
     var form = new LightForm { Text = "OS 明细 / 超频", Font = editor.Font, ClientSize = editor.Size, StartPosition = FormStartPosition.CenterParent };
     form.Controls.Add(editor);
