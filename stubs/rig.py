@@ -3,6 +3,11 @@
 format every 2 s, takes commands from the controller on the same UDP socket (stop_batch,
 start_batch; a stop makes it report stopped and send the log 停止挖矿 over TCP), and asks the
 controller for the clock at start and every 60 s (Linux clock request with a random nonce).
+On {"cmd":"screen_start","port":P} it connects to the controller's TCP P and sends its screen every
+second (4-byte big-endian length + PNG drawn from its state: green when mining, grey when stopped,
+one bar per GPU by temperature, a red cursor); input lines {"cmd":"input","command":c,"x","y"} move
+the cursor, command 12 (a click) toggles mining, 18/19 (press/release x) are printed. restart_miner
+restarts mining and logs it as a repair row.
 
   python3 stubs/rig.py --id ID --name NAME --gpus N [--controller HOST] [--port 9169] [--local-port P]
 
@@ -14,6 +19,8 @@ import random
 import secrets
 import signal
 import socket
+import struct
+import threading
 import time
 import zlib
 
@@ -73,7 +80,9 @@ class Rig:
         self.sock = socket.socket(socket.AF_INET, socket.SOCK_DGRAM)
         self.sock.bind(("0.0.0.0", args.local_port))
         self.ip = self.local_ip()
-        self.handlers = {"stop_batch": self.on_stop, "start_batch": self.on_start, "clock": self.on_clock}
+        self.cursor = (0, 0)
+        self.handlers = {"stop_batch": self.on_stop, "start_batch": self.on_start, "clock": self.on_clock,
+                         "screen_start": self.on_screen, "restart_miner": self.on_restart}
 
     def local_ip(self):
         """The address this host uses toward the controller (no packet is sent)."""
@@ -105,11 +114,11 @@ class Rig:
         self.send({"cmd": "clock", "os": True, "pcid": self.id, "clock_nonce": self.nonce})
         say("clock request nonce=%s" % self.nonce)
 
-    def log(self, msg, kind=2):
+    def log(self, msg, kind=2, repair=False):
         """A rig log goes to the controller over TCP: one Wire packet, then close."""
         try:
             with socket.create_connection(self.controller, timeout=5) as conn:
-                conn.sendall(encode({"cmd": "log", "pcid1": self.id, "worker": self.name, "msg": msg, "kind": kind}))
+                conn.sendall(encode({"cmd": "log", "pcid1": self.id, "worker": self.name, "msg": msg, "kind": kind, "repair": repair}))
             say("log sent over TCP: %s" % msg)
         except OSError as e:
             say("log not sent (%s): %s" % (e, msg))
@@ -123,6 +132,54 @@ class Rig:
         self.running = 1
         say("start_batch from %s:%d: mining started" % source)
         self.log("开始挖矿")
+
+    def on_restart(self, msg, source):
+        self.running = 1
+        say("restart_miner from %s:%d: miner restarted" % source)
+        self.log("挖矿程序已重启（自动修复）", repair=True)
+
+    def on_screen(self, msg, source):
+        say("screen_start from %s:%d: streaming to TCP %d" % (*source, msg.get("port", 0)))
+        threading.Thread(target=self.stream, args=((source[0], int(msg.get("port", 0))),), daemon=True).start()
+
+    def frame(self, w=320, h=200):
+        """The screen as a PNG: background by running state, a bar per GPU by temperature, the cursor."""
+        px = bytearray((b"\x28\x78\x3c" if self.running else b"\x5a\x5a\x5a") * (w * h))
+        def block(x0, y0, x1, y1, rgb):
+            for y in range(max(0, y0), min(h, y1)):
+                px[(y * w + max(0, x0)) * 3:(y * w + min(w, x1)) * 3] = rgb * (min(w, x1) - max(0, x0))
+        for g in self.gpus:
+            block(10 + g.index * 30, h - 10 - int(g.temp * 2), 30 + g.index * 30, h - 10, b"\xf0\xa0\x20")
+        block(self.cursor[0], self.cursor[1], self.cursor[0] + 8, self.cursor[1] + 8, b"\xe0\x20\x20")
+        raw = b"".join(b"\0" + bytes(px[y * w * 3:(y + 1) * w * 3]) for y in range(h))
+        chunk = lambda t, d: struct.pack(">I", len(d)) + t + d + struct.pack(">I", zlib.crc32(t + d))
+        return b"\x89PNG\r\n\x1a\n" + chunk(b"IHDR", struct.pack(">IIBBBBB", w, h, 8, 2, 0, 0, 0)) + chunk(b"IDAT", zlib.compress(raw)) + chunk(b"IEND", b"")
+
+    def stream(self, address):
+        try:
+            with socket.create_connection(address, timeout=5) as conn:
+                threading.Thread(target=self.inputs, args=(conn.makefile("r", encoding="utf-8"),), daemon=True).start()
+                while True:
+                    image = self.frame()
+                    conn.sendall(struct.pack(">I", len(image)) + image)
+                    time.sleep(1)
+        except OSError as e:
+            say("screen stream to %s:%d ended (%s)" % (*address, e))
+
+    def inputs(self, lines):
+        """In screen pixels: pointer input moves the cursor, 12 (click) toggles mining, 18/19 press/release key x."""
+        try:
+            for line in lines:
+                msg = json.loads(line)
+                c, x, y = msg.get("command"), msg.get("x", 0), msg.get("y", 0)
+                say("input command=%s x=%s y=%s" % (c, x, y))
+                if c not in (18, 19):
+                    self.cursor = (x, y)
+                if c == 12:
+                    self.running = 0 if self.running else 1
+                    say("click: mining %s" % ("started" if self.running else "stopped"))
+        except (OSError, ValueError):
+            pass
 
     def on_clock(self, msg, source):
         if self.nonce is None or msg.get("clock_nonce") != self.nonce:

@@ -14,7 +14,7 @@ namespace Bravato.Controller {
 /// commands to rigs, and the portal's connection state. The constructor binds and logs nothing;
 /// Start opens the listeners.
 /// </summary>
-public sealed class Network : IDisposable {
+public sealed partial class Network : IDisposable {
   private static readonly byte[] RegistrationBlock = { 0x4d, 0x03, 0xec, 0x66, 0x3c, 0x63, 0x95, 0x8b, 0xfc, 0x21, 0x27, 0x9f, 0x25, 0xd7, 0x70, 0x81 };
   private readonly Settings settings;
   private readonly Fleet fleet;
@@ -40,6 +40,7 @@ public sealed class Network : IDisposable {
     new Thread(() => ReceiveLoop(u)) { IsBackground = true, Name = "udp" }.Start();
     new Thread(() => AcceptLoop(t)) { IsBackground = true, Name = "tcp" }.Start();
     logs.Add("", "群控", "监听 UDP " + Port, 2, false, false);
+    StartPortal();
   }
   private void Stop() {
     if (udp != null) { udp.Close(); udp = null; }
@@ -50,7 +51,7 @@ public sealed class Network : IDisposable {
       IPEndPoint remote = null; byte[] data;
       try { data = socket.Receive(ref remote); } catch (SocketException) { continue; } catch (ObjectDisposedException) { return; }
       Interlocked.Add(ref traffic, data.Length);
-      try { Handle(Wire.Decode(data), remote, false); } catch (Exception) { }
+      try { Handle(Wire.Decode(data), remote, remote.Equals(relayEndPoint)); } catch (Exception) { }
     }
   }
   private void Handle(Dictionary<string, object> message, IPEndPoint remote, bool relay) {
@@ -95,6 +96,7 @@ public sealed class Network : IDisposable {
   }
   /// <summary>Sends a command to the rig where it last reported from, and marks it sent.</summary>
   public void Send(Worker worker, Dictionary<string, object> command) {
+    if (worker.Route == "relay") { command = J.Clone(command); command["pcid"] = worker.Id; }
     Send(Wire.Encode(command), new IPEndPoint(IPAddress.Parse(worker.Address), worker.Port));
     fleet.MarkSent(worker.Id, J.S(command, "cmd"));
   }
@@ -132,6 +134,6 @@ public sealed class Network : IDisposable {
     Array.Copy(text, 0, packet, 35, Math.Min(text.Length, 18));
     return packet;
   }
-  public void Dispose() { disposed = true; Stop(); }
+  public void Dispose() { disposed = true; StopPortal(); Stop(); }
 }
 }
