@@ -20,7 +20,7 @@ Cloud OS status: GET /api/os/status?id=ID&account=A -> {"status": the last repor
   forwarded for that rig to that account}; 404 when there is none.
 Stdlib only; nothing canned: every answer comes from what was given.
 """
-import argparse, base64, json, os, socket, sys, threading, zlib
+import argparse, base64, json, os, socket, sys, threading, uuid, zlib
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 from urllib.parse import urlparse, parse_qs
 
@@ -52,7 +52,7 @@ def save(path, value):
 def queue(folder, request):
     with lock:
         items = load(os.path.join(folder, "queue.json"), [])
-        request.setdefault("id", "q%d-%d" % (os.getpid(), len(items) + len(load(os.path.join(folder, "replies.json"), []))))
+        request.setdefault("id", uuid.uuid4().hex[:12])
         items.append(request)
         save(os.path.join(folder, "queue.json"), items)
     return request

@@ -158,6 +158,7 @@ class Rig:
     def stream(self, address):
         try:
             with socket.create_connection(address, timeout=5) as conn:
+                conn.settimeout(None)
                 threading.Thread(target=self.inputs, args=(conn.makefile("r", encoding="utf-8"),), daemon=True).start()
                 while True:
                     image = self.frame()
