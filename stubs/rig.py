@@ -73,7 +73,8 @@ class Rig:
         self.sock = socket.socket(socket.AF_INET, socket.SOCK_DGRAM)
         self.sock.bind(("0.0.0.0", args.local_port))
         self.ip = self.local_ip()
-        self.handlers = {"stop_batch": self.on_stop, "start_batch": self.on_start, "clock": self.on_clock}
+        self.handlers = {"stop_batch": self.on_stop, "start_batch": self.on_start, "clock": self.on_clock,
+                         "upgrade_client": self.on_package, "install_driver": self.on_package}
 
     def local_ip(self):
         """The address this host uses toward the controller (no packet is sent)."""
@@ -132,6 +133,10 @@ class Rig:
         utc_ms, offset = int(msg.get("utc_ms", 0)), int(msg.get("utc_offset_seconds", 0))
         say("clock reply: utc_ms=%d utc_offset_seconds=%d difference=%+d ms (controller - local)" % (
             utc_ms, offset, utc_ms - int(time.time() * 1000)))
+
+    def on_package(self, msg, source):
+        say("%s from %s:%d: ver=%s url=%s sha256=%s" % (
+            msg.get("cmd"), source[0], source[1], msg.get("ver"), msg.get("url"), msg.get("sha256")))
 
     def receive(self, packet, source):
         try:

@@ -107,6 +107,10 @@ public sealed partial class MainForm : LightForm {
     var os = Menu("OS");
 
     var upgrade = Menu("升级");
+    Item(upgrade, "actUpgradeClient", "升级矿工", () => UpgradeRigs("client", "升级矿工"));
+    Item(upgrade, "actInstallDriver", "安装驱动", () => UpgradeRigs("driver", "安装驱动"));
+    Item(upgrade, "actUpgradeServer", "升级群控", UpgradeController);
+    Item(upgrade, "actUpgradeLog", "查看升级日志", UpgradeLog);
 
     var manage = Menu("管理");
 
