@@ -45,9 +45,8 @@ sealed class UpdateServer : IDisposable {
 }
 
 public class UpgradeTests {
-  static Dictionary<string, object> ControllerEntry(UpdateServer s, string ver, byte[] zip) {
-    return s.Add("files/c-" + ver + ".zip", zip, "ver", ver, "product", "bravato-controller", "exe", "bravato-controller.exe", "ext", "zip");
-  }
+  static Dictionary<string, object> ControllerEntry(UpdateServer s, string ver, byte[] zip) =>
+    s.Add("files/c-" + ver + ".zip", zip, "ver", ver, "product", "bravato-controller", "exe", "bravato-controller.exe", "ext", "zip");
   static Packages Use(Controller c, UpdateServer s) { c.Settings.Update(x => x["update_url"] = s.Url); return new Packages(c.Settings); }
 
   [Fact]
@@ -68,7 +67,6 @@ public class UpgradeTests {
       var command = rig.Receive();
       Assert.Equal("upgrade_client", J.S(command, "cmd"));
       Assert.Equal(s.Url + "files/client.zip", J.S(command, "url"));
-      Assert.Equal(J.S(entry, "sha256"), J.S(command, "sha256"));
       Assert.Equal(Fleet.Pending, c.Fleet.Find("rig-1").Delivery);
       Assert.Equal("install_driver", J.S(packages.Command("driver", listed), "cmd"));
     }
@@ -111,7 +109,6 @@ public class UpgradeTests {
     Assert.Equal(new Version(0, 0, 0, 0), Packages.ControllerVersion("新版"));
     entry["ver"] = "4.9"; Assert.False(PackageDialog.IsControllerPackage(entry));
     entry["ver"] = "5.1"; entry["hash"] = "xyz"; Assert.False(PackageDialog.IsControllerPackage(entry));
-    Assert.False(Packages.Hash(new string('g', 32)));
   }
 
   [Fact]

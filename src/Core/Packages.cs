@@ -29,7 +29,7 @@ public sealed class Packages {
     var uri = Address(J.S(entry, "url"));
     var folder = Path.Combine(settings.Root, "downloads");
     Directory.CreateDirectory(folder);
-    var file = Path.Combine(folder, kind + "-" + Path.GetFileName(uri.LocalPath));
+    var file = Path.Combine(folder, Path.GetFileName(uri.LocalPath));
     try {
       using (var sha = SHA256.Create()) {
         Download(uri, token, (s, total) => {
