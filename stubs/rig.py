@@ -94,7 +94,8 @@ class Rig:
         self.ip = self.local_ip()
         self.cursor = (0, 0)
         self.handlers = {"stop_batch": self.on_stop, "start_batch": self.on_start, "clock": self.on_clock,
-                         "screen_start": self.on_screen, "restart_miner": self.on_restart}
+                         "screen_start": self.on_screen, "restart_miner": self.on_restart,
+                         "upgrade_client": self.on_package, "install_driver": self.on_package}
 
     def local_ip(self):
         """The address this host uses toward the controller (no packet is sent)."""
@@ -202,6 +203,10 @@ class Rig:
         utc_ms, offset = int(msg.get("utc_ms", 0)), int(msg.get("utc_offset_seconds", 0))
         say("clock reply: utc_ms=%d utc_offset_seconds=%d difference=%+d ms (controller - local)" % (
             utc_ms, offset, utc_ms - int(time.time() * 1000)))
+
+    def on_package(self, msg, source):
+        say("%s from %s:%d: ver=%s url=%s sha256=%s" % (
+            msg.get("cmd"), source[0], source[1], msg.get("ver"), msg.get("url"), msg.get("sha256")))
 
     def receive(self, packet, source):
         try:
