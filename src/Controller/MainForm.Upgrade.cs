@@ -8,7 +8,6 @@ public sealed partial class MainForm {
   /// <summary>Client upgrade or driver install: the chosen package's command goes to each checked rig.</summary>
   private void UpgradeRigs(string kind, string title) {
     var targets = Targets();
-    if (targets.Length == 0) { LightMessageBox.Show(this, "请先勾选要操作的矿机。", title, MessageBoxButtons.OK); return; }
     var linux = targets.All(w => J.B(w.Data, "os"));
     if (!linux && targets.Any(w => J.B(w.Data, "os"))) throw new InvalidOperationException("请只勾选同一系统（Windows 或 Linux）的矿机。");
     using (var dialog = new PackageDialog(settings, kind, linux, false, targets.Select(w => J.S(w.Data, "app_ver")).ToArray())) {
