@@ -96,7 +96,7 @@ public sealed partial class MainForm : LightForm {
     search.TextChanged += (s, e) => { Grid.Search = search.Text; RefreshFleet(); };
     find.Click += (s, e) => Grid.FindNext(search.Text, Grid.CurrentCell == null ? 0 : Grid.CurrentCell.RowIndex + 1);
     Grid.ColumnHeaderMouseClick += (s, e) => { if (e.Button == MouseButtons.Right && e.ColumnIndex > 0) Filter(e.ColumnIndex); };
-    var rigs = Menu("矿机");
+    var rigs = TopMenu("矿机");
     Item(rigs, "actCheckAll", "全选", () => Grid.SelectVisible(true));
     Item(rigs, "actCheckNone", "全不选", () => Grid.SelectVisible(false));
     Item(rigs, "actInvert", "反选", Grid.Invert);
@@ -107,22 +107,22 @@ public sealed partial class MainForm : LightForm {
     Item(rigs, "actRemove", "删除", RemoveRigs);
     Item(rigs, "actExport", "导出", ExportGrid);
 
-    var logMenu = Menu("日志");
+    var logMenu = TopMenu("日志");
     Item(logMenu, "actLogRead", "全部已读", () => { logs.ReadAll(); RefreshLogs(); });
     Item(logMenu, "actLogClear", "清除", ClearLogs);
 
-    var os = Menu("OS");
+    var os = TopMenu("OS");
     Item(os, "actOsConnect", "连接 OS", () => OsWeb.Configure(this, settings, Targets()));
     Item(os, "actOsDetails", "OS 明细/超频", OsDetails);
     Item(os, "actOsPage", "打开网页", OsPage);
 
-    var upgrade = Menu("升级");
+    var upgrade = TopMenu("升级");
     Item(upgrade, "actUpgradeClient", "升级矿工", () => UpgradeRigs("client", "升级矿工"));
     Item(upgrade, "actInstallDriver", "安装驱动", () => UpgradeRigs("driver", "安装驱动"));
     Item(upgrade, "actUpgradeServer", "升级群控", UpgradeController);
     Item(upgrade, "actUpgradeLog", "查看升级日志", UpgradeLog);
 
-    var manage = Menu("管理");
+    var manage = TopMenu("管理");
     Item(manage, "actServerSet", "群控设置", ServerSettings);
     Item(manage, "actRightMgr", "权限管理", ShowRights);
     Item(manage, "actRename", "修改本机名称", RenameComputer);
@@ -135,7 +135,7 @@ public sealed partial class MainForm : LightForm {
     Shown += (s, e) => { RefreshFleet(); RefreshLogs(); timer.Start(); };
     FormClosed += (s, e) => { timer.Stop(); unread.Dispose(); };
   }
-  private ToolStripMenuItem Menu(string text) { var item = new ToolStripMenuItem(text); menu.Items.Add(item); return item; }
+  private ToolStripMenuItem TopMenu(string text) { var item = new ToolStripMenuItem(text); menu.Items.Add(item); return item; }
   private void Item(ToolStripMenuItem parent, string name, string text, Action action) {
     var item = new ToolStripMenuItem(text) { Name = name };
     item.Click += (s, e) => { try { action(); } catch (Exception ex) { LightMessageBox.Show(this, UserText.Error(ex), text, MessageBoxButtons.OK); } };

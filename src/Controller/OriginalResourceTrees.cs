@@ -12,7 +12,7 @@ public static class OriginalResourceTrees
 {
     public static TreeNode[] Read(string form, string control)
     {
-        var node = Find(ResourceDialog.Layout(form), control) ?? throw new KeyNotFoundException("没有控件 " + form + "." + control);
+        var node = Find(ResourceDialog.LoadLayout(form), control) ?? throw new KeyNotFoundException("没有控件 " + form + "." + control);
         return Nodes(J.Get(J.Map(J.Get(node, "props")), "Items"));
     }
     /// <summary>

@@ -16,7 +16,7 @@ public class ResourceDialog : LightForm
     public readonly ResourceView View;
     public ResourceDialog(string formName)
     {
-        var node = Layout(formName);
+        var node = LoadLayout(formName);
         // Scaled before any control is made, so every bound below is already in device pixels.
         ResourceScale.Apply(node);
         var props = J.Map(J.Get(node, "props"));
@@ -32,7 +32,7 @@ public class ResourceDialog : LightForm
     /// <summary>
     /// The layout tree of one form, read afresh so scaling never applies twice.
     /// </summary>
-    internal static Dictionary<string, object> Layout(string formName)
+    internal static Dictionary<string, object> LoadLayout(string formName)
     {
         var all = J.Map(J.Read(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "layouts.json"))));
         if (!(J.Get(all, formName) is Dictionary<string, object> node)) throw new KeyNotFoundException("没有窗口布局 " + formName);
