@@ -79,10 +79,6 @@ public sealed class AccessControl {
   }
   static string Hash(string password, byte[] salt) { using (var kdf = new Rfc2898DeriveBytes(password, salt, 10000)) return Convert.ToBase64String(kdf.GetBytes(32)); }
   List<Dictionary<string, object>> Load() { return File.Exists(file) ? J.List(J.Read(File.ReadAllText(file, Encoding.UTF8))).Select(J.Map).ToList() : new List<Dictionary<string, object>>(); }
-  void Store(List<Dictionary<string, object>> users) {
-    var temp = file + ".tmp";
-    File.WriteAllText(temp, J.Write(users), new UTF8Encoding(false));
-    if (File.Exists(file)) File.Replace(temp, file, null); else File.Move(temp, file);
-  }
+  void Store(List<Dictionary<string, object>> users) { J.Save(file, users); }
 }
 }

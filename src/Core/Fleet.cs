@@ -86,11 +86,7 @@ public sealed class Fleet {
     }
   }
   public void Save() {
-    lock (gate) {
-      var text = J.Write(workers.Values.Select(w => new Dictionary<string, object> { { "id", w.Id }, { "group", w.Group }, { "note", w.Note }, { "address", w.Address }, { "port", w.Port }, { "route", w.Route }, { "data", w.Data } }).ToArray());
-      File.WriteAllText(file + ".tmp", text, new UTF8Encoding(false));
-      if (File.Exists(file)) File.Replace(file + ".tmp", file, null); else File.Move(file + ".tmp", file);
-    }
+    lock (gate) J.Save(file, workers.Values.Select(w => new Dictionary<string, object> { { "id", w.Id }, { "group", w.Group }, { "note", w.Note }, { "address", w.Address }, { "port", w.Port }, { "route", w.Route }, { "data", w.Data } }).ToArray());
   }
   public void Remove(IEnumerable<string> ids) { lock (gate) foreach (var id in ids) workers.Remove(id); Save(); }
 }

@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
@@ -42,6 +43,12 @@ public static class J {
   static JavaScriptSerializer Serializer() { return new JavaScriptSerializer { MaxJsonLength = int.MaxValue, RecursionLimit = 256 }; }
   public static string Write(object value) { return Serializer().Serialize(value); }
   public static object Read(string text) { return Serializer().DeserializeObject(text); }
+  /// <summary>Writes the value as JSON to a temporary file first and then swaps it in, so a reader never sees half a file.</summary>
+  public static void Save(string file, object value) {
+    var temp = file + ".tmp";
+    File.WriteAllText(temp, Write(value), new UTF8Encoding(false));
+    if (File.Exists(file)) File.Replace(temp, file, null); else File.Move(temp, file);
+  }
   public static string Digest(string text) {
     using (var md5 = MD5.Create()) return string.Concat(md5.ComputeHash(Encoding.UTF8.GetBytes(text)).Select(b => b.ToString("x2")));
   }

@@ -39,9 +39,7 @@ public sealed class Settings {
       change(next);
       var port = J.I(next, "listen_port", 0);
       if (port < 1 || port > 65535) throw new ArgumentException("监听端口须为 1–65535");
-      var temp = FileName + ".tmp";
-      File.WriteAllText(temp, J.Write(next), new UTF8Encoding(false));
-      if (File.Exists(FileName)) File.Replace(temp, FileName, null); else File.Move(temp, FileName);
+      J.Save(FileName, next);
       values = next;
     }
   }
