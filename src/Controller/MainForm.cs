@@ -131,7 +131,7 @@ public sealed partial class MainForm : LightForm {
     Controls.Add(Grid); Controls.Add(footer); Controls.Add(logList); Controls.Add(status); Controls.Add(menu);
     MainMenuStrip = menu;
     ApplyRights();
-    timer.Tick += (s, e) => { RefreshFleet(); if (logs.Snapshot().Count != logCount) RefreshLogs(); };
+    timer.Tick += (s, e) => { RefreshFleet(); var rows = logs.Snapshot(); if (rows.Count != logCount) RefreshLogs(rows); };
     Shown += (s, e) => { RefreshFleet(); RefreshLogs(); timer.Start(); };
     FormClosed += (s, e) => { timer.Stop(); unread.Dispose(); };
   }
@@ -168,10 +168,11 @@ public sealed partial class MainForm : LightForm {
       online.Where(w => J.I(w.Data, "running") == 1).Sum(w => J.I(w.Data, "gpu_count")), online.Where(w => J.I(w.Data, "running") != 1).Sum(w => J.I(w.Data, "gpu_count")),
       online.Sum(w => double.Parse(J.S(w.Data, "power", "0"), CultureInfo.InvariantCulture)), network.Rate(), PortalText());
   }
-  private string PortalText() { return settings.RelayAccount == 0 && J.S(settings.Snapshot(), "user_name") == "" ? "" : network.PortalOnline ? "在线" : "离线"; }
+  /// <summary>The portal's state once an account is set (the sync runs only then); none before.</summary>
+  private string PortalText() { return J.S(settings.Snapshot(), "user_name") == "" ? "" : network.PortalOnline ? "在线" : "离线"; }
   /// <summary>Repeats folded and diagnostics hidden, newest first; unread rows in bold.</summary>
-  public void RefreshLogs() {
-    var rows = logs.Snapshot();
+  public void RefreshLogs() { RefreshLogs(logs.Snapshot()); }
+  private void RefreshLogs(List<Dictionary<string, object>> rows) {
     logCount = rows.Count;
     shownLogs = LogPresentation.Compact(rows).Take(500).ToList();
     logList.BeginUpdate(); logList.Items.Clear();
