@@ -95,7 +95,7 @@ public sealed partial class MainForm : LightForm {
     footer.Controls.Add(new Label { Text = "搜索", AutoSize = true, Margin = new Padding(3, 6, 3, 0) }); footer.Controls.Add(search); footer.Controls.Add(find);
     search.TextChanged += (s, e) => { Grid.Search = search.Text; RefreshFleet(); };
     find.Click += (s, e) => Grid.FindNext(search.Text, Grid.CurrentCell == null ? 0 : Grid.CurrentCell.RowIndex + 1);
-    Grid.ColumnHeaderMouseClick += (s, e) => { if (e.Button == MouseButtons.Right && e.ColumnIndex > 0) Filter(e.ColumnIndex); };
+    Grid.ColumnHeaderMouseClick += (s, e) => { if (e.Button == MouseButtons.Right && e.ColumnIndex > 0 && access.Can("actFilter")) Filter(e.ColumnIndex); };
     var rigs = TopMenu("矿机");
     Item(rigs, "actCheckAll", "全选", () => Grid.SelectVisible(true));
     Item(rigs, "actCheckNone", "全不选", () => Grid.SelectVisible(false));
