@@ -23,6 +23,7 @@ public sealed class PickerEdit : UserControl
         Cursor = Cursors.Hand,
         TabStop = true,
         Visible = false,
+        Image = LightStyle.Asset("frmServerSet.ImageList1.20"),
     };
     private Image? normalImage;
     private Image? hotImage;
