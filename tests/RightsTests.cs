@@ -43,6 +43,12 @@ public class RightsTests {
         Assert.All(OriginalResourceTrees.All(tree.Nodes), n => Assert.False(n.Checked));
         tree.Nodes.Find("actLogRead", true)[0].Checked = true;
         Assert.Equal(new[] { "actLogRead" }, Rights(access, 1));
+        // A user without the user-management right cannot delete another user.
+        Assert.True(access.Login("bob", "pw2"));
+        users.Items[0].Selected = true;
+        Answer(box => box.DialogResult = DialogResult.Yes);
+        dialog.View.Get<Button>("Button2").PerformClick();
+        Assert.Equal(new[] { "001", "002" }, access.Users().Select(u => J.S(u, "id")));
       }
     }
   }

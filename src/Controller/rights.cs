@@ -52,6 +52,7 @@ public sealed class RightsDialog : ResourceDialog {
     View.Get<Button>("Button2").Click += (s, e) => {
       var u = Current();
       if (u == null) return;
+      if (!access.Can("actRightMgr")) { LightMessageBox.Show(this, "没有权限管理权限"); return; }
       // The default button is No, so pressing Enter does not delete.
       if (LightMessageBox.Show(this, "删除用户 " + J.S(u, "name") + "？", "删除用户", MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2) == DialogResult.Yes) try {
         access.Delete(J.S(u, "id"));

@@ -26,7 +26,7 @@ namespace Bravato.Overclock
             AccessibleDescription = card.Pci + "；核心 " + OcVisual.Number(OcData.Get(card.Info, "core_current")) + " MHz；显存 "
                 + OcVisual.Number(OcData.Get(card.Info, "memory_current")) + " MHz；功耗上限 "
                 + OcVisual.Current(card, "power_w") + " W";
-            edit.Text = "设置"; edit.Name = "EditSingleGpu"; edit.FlatStyle = FlatStyle.Standard;
+            edit.Text = "设置"; edit.Name = "EditSingleGpu"; edit.FlatStyle = FlatStyle.Flat;
             edit.FlatAppearance.BorderSize = 0; edit.FlatAppearance.MouseOverBackColor = Color.FromArgb(210, 230, 242);
             // The button takes the row's alternating background so it blends into the stripe.
             edit.UseVisualStyleBackColor = false; edit.BackColor = BackColor;
