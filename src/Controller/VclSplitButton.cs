@@ -13,14 +13,14 @@ public sealed class VclSplitButton : LightButton
 
     protected override bool ProcessCmdKey(ref Message msg, Keys keyData)
     {
-        // Down or the Alt shortcut opens the menu below the button.
-        if (ContextMenuStrip != null && (keyData == Keys.Down || keyData == (Keys.Space | Keys.Alt | Keys.Back))) { ContextMenuStrip.Show(this, new Point(0, Height)); return true; }
+        // Down or Alt+Down opens the menu below the button.
+        if (ContextMenuStrip != null && (keyData == Keys.Down || keyData == (Keys.Alt | Keys.Down))) { ContextMenuStrip.Show(this, new Point(0, Height)); return true; }
         return base.ProcessCmdKey(ref msg, keyData);
     }
     protected override void OnPaint(PaintEventArgs e)
     {
         base.OnPaint(e);
-        using (var pen = new Pen(LightStyle.Border)) e.Graphics.DrawLine(pen, Width - UiDpi.Px(19), 4, Width - UiDpi.Px(19), Height - 5);
+        using (var pen = new Pen(LightStyle.Border)) e.Graphics.DrawLine(pen, Width - ArrowWidth, 4, Width - ArrowWidth, Height - 5);
         using (var brush = new SolidBrush(Enabled ? Color.Black : Color.Gray))
             e.Graphics.FillPolygon(brush, new[] { new Point(Width - UiDpi.Px(13), Height / 2 - 1), new Point(Width - UiDpi.Px(7), Height / 2 - 1), new Point(Width - UiDpi.Px(10), Height / 2 + 2) });
     }
@@ -28,8 +28,8 @@ public sealed class VclSplitButton : LightButton
     {
         // A drop-down press skips base handling, so no click fires; the flag then swallows the
         // matching mouse-up.
-        dropdown = e.Button == MouseButtons.Left && e.X >= Width - UiDpi.Px(19) && ContextMenuStrip != null;
-        if (dropdown) ContextMenuStrip!.Show(this, new Point(Width - UiDpi.Px(19), Height)); else base.OnMouseDown(e);
+        dropdown = e.Button == MouseButtons.Left && e.X >= Width - ArrowWidth && ContextMenuStrip != null;
+        if (dropdown) ContextMenuStrip.Show(this, new Point(Width - ArrowWidth, Height)); else base.OnMouseDown(e);
     }
     protected override void OnMouseUp(MouseEventArgs e) { if (dropdown) dropdown = false; else base.OnMouseUp(e); }
 }
