@@ -33,7 +33,7 @@ internal sealed class PortalScreen : IDisposable {
     session.Frame = Frame; session.Failed = s => { lock (gate) { error = s; jpeg = null; } };
     session.Start();
   }
-  private void Frame(System.Drawing.Bitmap image) {
+  private void Frame(Bitmap image) {
     using (image) {
       if (closed) return;
       var w = Math.Min(1400, image.Width);

@@ -7,7 +7,6 @@ using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using Bravato.Controller;
 
 namespace Bravato.Controller {
     public static class SelfTests {
@@ -150,7 +149,7 @@ namespace Bravato.Controller {
                 // because earlier logs may exist.
                 for(int i=0;i<30;i++){form.RefreshFleet();form.RefreshLogs();Application.DoEvents();}task.Wait();Check("concurrent log snapshot",logs.Snapshot().Count>=200);
                 form.RefreshLogs();
-                int before=form.Grid.Width;form.ClientSize=new System.Drawing.Size(form.ClientSize.Width+160,form.ClientSize.Height+80);Application.DoEvents();
+                int before=form.Grid.Width;form.ClientSize=new Size(form.ClientSize.Width+160,form.ClientSize.Height+80);Application.DoEvents();
                 // The grid must widen by exactly the 160 added to the client width.
                 Check("main grid follows window resize",form.Grid.Width==before+160);
                 // Four rigs already exist in fleet; exercise numeric ordering explicitly after replacing GPU counts.
